@@ -435,7 +435,7 @@ internal sealed class FieldGuide : PaperWindow
       Ink.Text(g, Pet.Activity, 65, 93, activityWidth - 25, 26, 12,
         Ink.Forest, "Segoe UI", FontStyle.Bold);
     }
-    if (Pet.State != Mood.Asleep && Pet.State != Mood.Nap && Pet.LineUntil > Pet.Time &&
+    if (Pet.State != Mood.Nap && Pet.LineUntil > Pet.Time &&
         !string.IsNullOrEmpty(Pet.Line))
     {
       Ink.Box(g, 119, 130, 286, 27, 12,
@@ -679,7 +679,10 @@ internal sealed class Overlay : NativeWindow, IDisposable
     Handler = null;
     Hide();
     ReleaseSurface();
-    if (Handle != IntPtr.Zero) DestroyHandle();
+    // Mono 6.8 casts each window that it destroys to a Control's window and throws for a
+    // NativeWindow; there the X window goes with the display connection.
+    if (Handle != IntPtr.Zero)
+      try {DestroyHandle();} catch (InvalidCastException) {}
   }
 }
 }

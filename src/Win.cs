@@ -14,10 +14,11 @@ namespace TaskbarTails {
 
     internal static class Win {
         public const int WS_POPUP = unchecked((int)0x80000000);
-        public const int TOPMOST = 0x00000008, TRANSPARENT = 0x00000020, TOOLWINDOW = 0x00000080,
-            LAYERED = 0x00080000, NOACTIVATE = 0x08000000, MOUSEACTIVATE = 0x0021,
+        public const int WsExTopmost = 0x00000008, WsExTransparent = 0x00000020, WsExToolWindow = 0x00000080,
+            WsExLayered = 0x00080000, WsExNoActivate = 0x08000000, MOUSEACTIVATE = 0x0021,
             LBUTTONDOWN = 0x0201, LBUTTONUP = 0x0202, MOUSEMOVE = 0x0200, RBUTTONUP = 0x0205,
-            CLIPBOARDUPDATE = 0x031D, TRAY = 0x8041, CLOSE = 0x10, DISPLAYCHANGE = 0x007E;
+            CLIPBOARDUPDATE = 0x031D, TRAY = 0x8041, CLOSE = 0x10, DISPLAYCHANGE = 0x007E,
+            DwmWindowCornerPreference = 33;
 
         [StructLayout(LayoutKind.Sequential)] public struct Pt { public int X, Y;
             public Pt(int x, int y) { X = x; Y = y; }
