@@ -45,7 +45,7 @@ namespace TaskbarTails {
             using (Brush b = new SolidBrush(color))
             using (StringFormat format = new StringFormat()) {
                 format.Alignment = align; format.LineAlignment = StringAlignment.Center;
-                if (!wrap) { format.FormatFlags = StringFormatFlags.NoWrap; format.Trimming = StringTrimming.EllipsisCharacter; }
+                if (!wrap) format.FormatFlags = StringFormatFlags.NoWrap;
                 g.DrawString(text, f, b, new RectangleF(x, y, w, h), format);
             }
         }

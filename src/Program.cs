@@ -66,7 +66,7 @@ namespace TaskbarTails {
             if (Guide.Visible) Guide.Invalidate();
         }
 
-        private bool OnPip(ref Message m) {
+        private bool OnPip(Message m) {
             Point at = Win.MessagePoint(m.LParam);
             return new Rectangle(Point.Empty, View.Pet.Bounds.Size).Contains(at) && View.Pet.AlphaAt(at.X, at.Y) > 0;
         }
@@ -74,14 +74,14 @@ namespace TaskbarTails {
         private bool OnMessage(ref Message m) {
             switch (m.Msg) {
                 case Win.LBUTTONDOWN:
-                    if (!OnPip(ref m)) return false;
+                    if (!OnPip(m)) return false;
                     Pip.Grab(desk.Pointer, desk.Now); Win.SetCapture(View.Pet.Handle); return true;
                 case Win.LBUTTONUP:
                     Pip.Release(desk.Pointer, desk.Now);
                     if (Win.GetCapture() == View.Pet.Handle) Win.ReleaseCapture();
                     return true;
                 case Win.RBUTTONUP:
-                    if (!OnPip(ref m)) return false;
+                    if (!OnPip(m)) return false;
                     Menu.Present(desk.Pointer, false); return true;
                 case Win.TRAY:
                     int mouse = (int)(m.LParam.ToInt64() & 0xFFFF);
