@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace TaskbarTails {
     internal sealed class PetView : IDisposable {
         public const string WindowTitle = "Taskbar Tails | Pip the raccoon";
-        public readonly Overlay Pet = new Overlay("Taskbar Tails | Pip the raccoon", false);
+        public readonly Overlay Pet = new Overlay(WindowTitle, false);
         public readonly Overlay Speech = new Overlay("Pip's field notes", true);
         private readonly Art art;
 

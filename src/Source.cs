@@ -176,14 +176,14 @@ internal abstract class PaperWindow : Form
   /// </summary>
   protected override void WndProc(ref Message m)
   {
-    if (m.Msg == 0x0021) { m.Result = new IntPtr(3); return; } // MA_NOACTIVATE
+    if (m.Msg == Win.MOUSEACTIVATE) { m.Result = new IntPtr(3); return; } // MA_NOACTIVATE
     // WM_CLOSE only hides, so the window and its areas are kept for the next Present.
-    if (m.Msg == 0x0010) { Hide(); return; } // WM_CLOSE
-    if (m.Msg == 0x0200 || m.Msg == 0x0201 || m.Msg == 0x0202) // move, down, up
+    if (m.Msg == Win.CLOSE) { Hide(); return; }
+    if (m.Msg == Win.MOUSEMOVE || m.Msg == Win.LBUTTONDOWN || m.Msg == Win.LBUTTONUP)
     {
       Point client = Win.MessagePoint(m.LParam);
       int target = Hit(client);
-      if (m.Msg == 0x0200)
+      if (m.Msg == Win.MOUSEMOVE)
       {
         // Bit 1 of wParam is MK_LBUTTON. If it is already clear during a drag or press, the
         // button-up was missed, so the state is reset here.
@@ -207,7 +207,7 @@ internal abstract class PaperWindow : Form
         // OnMouseLeave still clears hover.
         if (!moving && down < 0) base.WndProc(ref m);
       }
-      else if (m.Msg == 0x0201)
+      else if (m.Msg == Win.LBUTTONDOWN)
       {
         down = target;
         // Dragging starts only with DragHeader set, outside every button, and within the top 54
@@ -401,7 +401,7 @@ internal sealed class FieldGuide : PaperWindow
     for (int i = 0; i < 4; i++) DrawSpecimen(g, i);
     using (Brush footer = new SolidBrush(Color.FromArgb(237, 239, 225)))
       g.FillRectangle(footer, 0, 529, W, 35);
-    Ink.Rule(g, Ink.Line, 0, 529, 860, 529);
+    Ink.Rule(g, Ink.Line, 0, 529, W, 529);
     Ink.Glyph(g, "mouse", 29, 538, 16, Ink.Muted);
     Ink.Text(g, "Grab and toss Pip", 51, 531, 172, 31, 12, Ink.Muted, "Segoe UI", FontStyle.Regular);
     Ink.Glyph(g, "clock", 213, 538, 16, Ink.Muted);
@@ -559,14 +559,14 @@ internal sealed class Overlay : NativeWindow, IDisposable
   public Rectangle Bounds {get; private set;}
 
   /// <summary>
-  /// Creates the window immediately. Style 0x80000000 is WS_POPUP. A ghost overlay adds
-  /// WS_EX_TRANSPARENT, so mouse input passes through it to whatever lies below.
+  /// Creates the window immediately. A ghost overlay adds WS_EX_TRANSPARENT, so mouse input passes
+  /// through it to whatever lies below.
   /// </summary>
   public Overlay(string title, bool ghost)
   {
     CreateParams parameters = new CreateParams();
     parameters.Caption = title;
-    parameters.Style = unchecked((int)0x80000000);
+    parameters.Style = Win.WS_POPUP;
     parameters.ExStyle = Win.WsExLayered | Win.WsExToolWindow | Win.WsExNoActivate |
                          Win.WsExTopmost | (ghost ? Win.WsExTransparent : 0);
     CreateHandle(parameters);
@@ -666,7 +666,7 @@ internal sealed class Overlay : NativeWindow, IDisposable
 
   protected override void WndProc(ref Message m)
   {
-    if (m.Msg == 0x0021) { m.Result = new IntPtr(3); return; } // MA_NOACTIVATE
+    if (m.Msg == Win.MOUSEACTIVATE) { m.Result = new IntPtr(3); return; } // MA_NOACTIVATE
     if (m.Msg == 0x0014) { m.Result = new IntPtr(1); return; } // erase is unnecessary
     // Handler returns true when it has consumed the message; otherwise default processing
     // continues.
