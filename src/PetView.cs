@@ -28,9 +28,9 @@ namespace TaskbarTails {
         }
 
         private void DrawZs(Pip pip, float s) {
-            int size = (int)Math.Ceiling(63f * s), height = (int)Math.Ceiling(52f * s);
-            int x = (int)Pip.Clamp(pip.X + (pip.FacesRight ? 20 : -72) * s, pip.Meadow.Left, pip.Meadow.Right - size);
-            Speech.Paint(new Rectangle(x, (int)(pip.Y - 123f * s), size, height), g => {
+            int width = (int)Math.Ceiling(63f * s), height = (int)Math.Ceiling(52f * s);
+            int x = (int)Pip.Clamp(pip.X + (pip.FacesRight ? 20 : -72) * s, pip.Meadow.Left, pip.Meadow.Right - width);
+            Speech.Paint(new Rectangle(x, (int)(pip.Y - 123f * s), width, height), g => {
                 g.ScaleTransform(s, s);
                 for (int i = 0; i < 3; i++) {
                     // Each of the three letters is a third of a cycle apart, and one full cycle
