@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.Runtime.InteropServices;
 
 namespace TaskbarTails {
@@ -17,7 +18,7 @@ namespace TaskbarTails {
             }
         }
 
-        public System.Drawing.Point Pointer {
+        public Point Pointer {
             get { Win.Pt point; Win.GetCursorPos(out point); return point.Point; }
         }
 
@@ -60,7 +61,7 @@ namespace TaskbarTails {
         private Win.Notify data;
         public bool Installed { get; private set; }
 
-        public TrayIcon(IntPtr handle, System.Drawing.Icon icon) {
+        public TrayIcon(IntPtr handle, Icon icon) {
             data = new Win.Notify();
             data.Size = Marshal.SizeOf(typeof(Win.Notify)); data.Window = handle; data.Id = 1;
             // The flags mark the message, icon and tip fields as valid; tray events come back as
